@@ -73,11 +73,11 @@ namespace TriggerRailgunner
             Material bodyMat = MaterialFor(basis, Plugin.BodyAsset, "TriggerBodyMaterial");
             Material weaponMat = MaterialFor(basis, Plugin.WeaponAsset, "TriggerWeaponMaterial");
 
-            Mesh bodyMesh = Plugin.BodyAsset.CreateMesh(rig.Bindposes, normalizeWeights: false); owned.Add(bodyMesh);
+            Mesh bodyMesh = Plugin.BodyAsset.CreateMesh(rig.Bindposes, rigid: false); owned.Add(bodyMesh);
             SkinnedMeshRenderer bodyRenderer = RendererFor("TriggerBody", bodyMesh, bodyMat, rig.Bones);
 
             ConfigureWeapon();
-            Mesh weaponMesh = Plugin.WeaponAsset.CreateMesh(new[] { Matrix4x4.identity }, normalizeWeights: true); owned.Add(weaponMesh);
+            Mesh weaponMesh = Plugin.WeaponAsset.CreateMesh(new[] { Matrix4x4.identity }, rigid: true); owned.Add(weaponMesh);
             SkinnedMeshRenderer weaponRenderer = RendererFor("TriggerRifle", weaponMesh, weaponMat, new[] { weaponBone });
 
             List<CharacterModel.RendererInfo> infos = new List<CharacterModel.RendererInfo>(originalInfos);

@@ -5,7 +5,6 @@ using BepInEx.Configuration;
 using R2API;
 using RoR2;
 using RoR2.Skills;
-using R2API.Skins;
 using TMPro;
 using UnityEngine;
 using UnityEngine.AddressableAssets;

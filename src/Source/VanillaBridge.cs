@@ -7,7 +7,6 @@ using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.UI;
-using R2API.Skins;
 using BepInEx.Configuration;
 using EntityStates;
 

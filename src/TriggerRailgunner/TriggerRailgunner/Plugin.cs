@@ -8,7 +8,6 @@ using EntityStates.Railgunner.Scope;
 using HarmonyLib;
 using RoR2;
 using R2API;
-using R2API.ContentManagement;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;

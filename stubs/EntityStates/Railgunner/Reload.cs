@@ -1,0 +1,61 @@
+// Stand-in for Risk of Rain 2's Railgunner reload states (plain, written from the plugin's calls; not the game's code).
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace EntityStates.Railgunner.Reload
+{
+    public class Reloading : BaseState
+    {
+        public GameObject overlayPrefab;
+        public float duration = 1f;
+        public float boostWindowStart = 0.4f;
+        public float boostWindowEnd = 0.6f;
+        bool hasAttempted;
+        GameObject overlay;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            overlay = AddOverlay(overlayPrefab);
+        }
+
+        public override void OnExit()
+        {
+            RemoveOverlay(overlay);
+            base.OnExit();
+        }
+
+        // One try per reload: inside the window (fractions of the duration) it confirms the boost.
+        public bool AttemptBoost()
+        {
+            if (hasAttempted) return false;
+            hasAttempted = true;
+            float t = fixedAge / duration;
+            bool hit = t >= boostWindowStart && t <= boostWindowEnd;
+            if (hit) outer.SetNextState(new BoostConfirm());
+            return hit;
+        }
+    }
+
+    public class BoostConfirm : BaseState { }
+
+    public class Boosted : BaseState
+    {
+        public GameObject overlayPrefab;
+        GameObject overlay;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            overlay = AddOverlay(overlayPrefab);
+        }
+
+        public override void OnExit()
+        {
+            RemoveOverlay(overlay);
+            base.OnExit();
+        }
+    }
+}

@@ -1,0 +1,29 @@
+// Stand-in for Risk of Rain 2's Railgunner scope state (plain, written from the plugin's calls; not the game's code).
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace EntityStates.Railgunner.Scope
+{
+    public class BaseScopeState : BaseState
+    {
+        public GameObject scopeOverlayPrefab;
+        public GameObject crosshairOverridePrefab;
+        GameObject overlay, crosshair;
+
+        // The scope overlay and the scoped crosshair both go under the body's HUD while the scope is up.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            overlay = AddOverlay(scopeOverlayPrefab);
+            crosshair = AddOverlay(crosshairOverridePrefab);
+        }
+
+        public override void OnExit()
+        {
+            RemoveOverlay(overlay);
+            RemoveOverlay(crosshair);
+            base.OnExit();
+        }
+    }
+}

@@ -1,0 +1,40 @@
+// Stand-in for Risk of Rain 2's asset bundles: the game content the plugin loads, built in code (plain; not the game's assets).
+using System;
+using System.Collections.Generic;
+using EntityStates;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace RoR2
+{
+    public static class StandInContent
+    {
+        internal static readonly string[] BodyKeys = { "RoR2/DLC1/Railgunner/RailgunnerBody.prefab" };
+
+        static readonly Dictionary<string, Func<Object>> builders = new Dictionary<string, Func<Object>>
+        {
+            ["RoR2/DLC1/Railgunner/RailgunnerBody.prefab"] = RailgunnerBody.Build,
+        };
+
+        // Field values given to new states of a type, as the game's entity state configurations do.
+        internal static readonly Dictionary<Type, Action<EntityState>> StateConfigurations = new Dictionary<Type, Action<EntityState>>();
+
+        static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
+
+        // The asset under the key (built on first use, then the same object each time); null for an unknown key.
+        public static Object Load(string key)
+        {
+            if (key == null) return null;
+            if (loaded.TryGetValue(key, out Object asset) && asset) return asset;
+            if (!builders.TryGetValue(key, out Func<Object> build)) return null;
+            bool building = Host.BuildingAssets;
+            Host.BuildingAssets = true;
+            try { asset = build(); }
+            finally { Host.BuildingAssets = building; }
+            return loaded[key] = asset;
+        }
+
+        // Forgets the built assets, so that the next load builds them afresh (as a new game start would load them).
+        public static void Reset() => loaded.Clear();
+    }
+}
