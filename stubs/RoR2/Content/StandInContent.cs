@@ -17,7 +17,9 @@ namespace RoR2
         };
 
         // Field values given to new states of a type, as the game's entity state configurations do.
-        internal static readonly Dictionary<Type, Action<EntityState>> StateConfigurations = new Dictionary<Type, Action<EntityState>>();
+        internal static readonly Dictionary<Type, Action<EntityState>> StateConfigurations = new Dictionary<Type, Action<EntityState>>
+        {
+        };
 
         static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
 
