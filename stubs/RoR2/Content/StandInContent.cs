@@ -14,11 +14,32 @@ namespace RoR2
         static readonly Dictionary<string, Func<Object>> builders = new Dictionary<string, Func<Object>>
         {
             ["RoR2/DLC1/Railgunner/RailgunnerBody.prefab"] = RailgunnerBody.Build,
+            ["RoR2/DLC1/Railgunner/TracerRailgun.prefab"] = RailgunnerEffects.Effect("TracerRailgun"),
+            ["RoR2/DLC1/Railgunner/TracerRailgunLight.prefab"] = RailgunnerEffects.Effect("TracerRailgunLight"),
+            ["RoR2/DLC1/Railgunner/TracerRailgunSuper.prefab"] = RailgunnerEffects.Effect("TracerRailgunSuper"),
+            ["RoR2/DLC1/Railgunner/ImpactRailgun.prefab"] = RailgunnerEffects.Effect("ImpactRailgun"),
+            ["RoR2/DLC1/Railgunner/ImpactRailgunLight.prefab"] = RailgunnerEffects.Effect("ImpactRailgunLight"),
+            ["RoR2/DLC1/Railgunner/MuzzleflashRailgun.prefab"] = RailgunnerEffects.Effect("MuzzleflashRailgun"),
+            ["RoR2/DLC1/Railgunner/HitsparkRailgunnerPistol.prefab"] = RailgunnerEffects.Effect("HitsparkRailgunnerPistol"),
+            ["RoR2/DLC1/Railgunner/RailgunnerMineExplosion.prefab"] = RailgunnerEffects.Effect("RailgunnerMineExplosion"),
+            ["RoR2/DLC1/Railgunner/RailgunnerMineExplosionAlt Variant.prefab"] = RailgunnerEffects.Effect("RailgunnerMineExplosionAlt Variant"),
+            ["RoR2/DLC1/Railgunner/RailgunnerMineGhost.prefab"] = RailgunnerEffects.Effect("RailgunnerMineGhost"),
+            ["RoR2/DLC1/Railgunner/RailgunnerAltMineGhost.prefab"] = RailgunnerEffects.Effect("RailgunnerAltMineGhost"),
+            ["RoR2/DLC1/Railgunner/RailgunnerPistolProjectileGhost.prefab"] = RailgunnerEffects.Effect("RailgunnerPistolProjectileGhost"),
+            ["RoR2/DLC1/Railgunner/WindupRailgunnerSuper.prefab"] = RailgunnerEffects.Effect("WindupRailgunnerSuper"),
+            ["RoR2/DLC1/Railgunner/RailgunnerPistolProjectile.prefab"] = RailgunnerEffects.Projectile("RailgunnerPistolProjectile"),
+            ["RoR2/DLC1/Railgunner/RailgunnerMine.prefab"] = RailgunnerEffects.Projectile("RailgunnerMine"),
+            ["RoR2/DLC1/Railgunner/RailgunnerMineAlt.prefab"] = RailgunnerEffects.Projectile("RailgunnerMineAlt"),
+            ["RoR2/DLC1/Railgunner/matRailgunnerBackpackSparks.mat"] = RailgunnerEffects.Sparks,
         };
 
         // Field values given to new states of a type, as the game's entity state configurations do.
         internal static readonly Dictionary<Type, Action<EntityState>> StateConfigurations = new Dictionary<Type, Action<EntityState>>
         {
+            [typeof(EntityStates.Railgunner.Weapon.BaseFireSnipe)] = RailgunnerEffects.Configure,
+            [typeof(EntityStates.Railgunner.Weapon.FirePistol)] = RailgunnerEffects.Configure,
+            [typeof(EntityStates.Railgunner.Weapon.BaseWindupSnipe)] = RailgunnerEffects.Configure,
+            [typeof(EntityStates.Railgunner.Weapon.BaseFireMine)] = RailgunnerEffects.Configure,
         };
 
         static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();

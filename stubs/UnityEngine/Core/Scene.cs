@@ -9,6 +9,7 @@ namespace UnityEngine.SceneManagement
         public string name => SceneManager.names.TryGetValue(handle, out string n) ? n : null;
         public bool IsValid() => handle != 0;
         public bool isLoaded => handle == SceneManager.DontDestroyHandle || handle == SceneManager.active;
+        public GameObject[] GetRootGameObjects() { int h = handle; return Host.Roots().FindAll(g => g.m_Scene.handle == h).ToArray(); }
         public override string ToString() => name;
     }
 
