@@ -4,6 +4,7 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using RoR2;
+using RoR2.UI;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using Object = UnityEngine.Object;
@@ -35,6 +36,14 @@ namespace TriggerRailgunner.Tests
             GameObject body = Object.Instantiate(Prefab);
             if (skin != null) Apply(body, skin);
             return body;
+        }
+
+        // The local player's HUD following the body, as the game's camera rig makes it.
+        internal static HUD Hud(GameObject body)
+        {
+            HUD hud = Object.Instantiate(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/UI/HUDSimple.prefab").WaitForCompletion()).GetComponent<HUD>();
+            hud.targetBodyObject = body;
+            return hud;
         }
 
         internal static void Apply(GameObject body, string skin)

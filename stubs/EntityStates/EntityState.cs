@@ -82,5 +82,12 @@ namespace EntityStates
         {
             if (overlay) Object.Destroy(overlay);
         }
+
+        // The overlay's fill images show the state's progress t (0..1).
+        protected static void FillOverlay(GameObject overlay, float t)
+        {
+            ImageFillController fill = overlay ? overlay.GetComponentInChildren<ImageFillController>() : null;
+            if (fill) fill.SetTValue(t);
+        }
     }
 }

@@ -17,6 +17,12 @@ namespace EntityStates.Railgunner.Backpack
             overlay = AddOverlay(overlayPrefab);
         }
 
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            FillOverlay(overlay, fixedAge / duration);
+        }
+
         public override void OnExit()
         {
             RemoveOverlay(overlay);
@@ -52,6 +58,7 @@ namespace EntityStates.Railgunner.Backpack
     public class Offline : BaseState
     {
         public GameObject overlayPrefab;
+        public float duration = 5f;
         GameObject overlay;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -59,6 +66,12 @@ namespace EntityStates.Railgunner.Backpack
         {
             base.OnEnter();
             overlay = AddOverlay(overlayPrefab);
+        }
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            FillOverlay(overlay, fixedAge / duration);
         }
 
         public override void OnExit()

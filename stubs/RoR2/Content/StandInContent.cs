@@ -31,6 +31,12 @@ namespace RoR2
             ["RoR2/DLC1/Railgunner/RailgunnerMine.prefab"] = RailgunnerEffects.Projectile("RailgunnerMine"),
             ["RoR2/DLC1/Railgunner/RailgunnerMineAlt.prefab"] = RailgunnerEffects.Projectile("RailgunnerMineAlt"),
             ["RoR2/DLC1/Railgunner/matRailgunnerBackpackSparks.mat"] = RailgunnerEffects.Sparks,
+            ["RoR2/Base/UI/HUDSimple.prefab"] = HudContent.Build,
+            [RailgunnerOverlays.ChargingKey] = RailgunnerOverlays.Charging,
+            [RailgunnerOverlays.ReadyKey] = RailgunnerOverlays.Ready,
+            [RailgunnerOverlays.OfflineKey] = RailgunnerOverlays.Offline,
+            [RailgunnerOverlays.SnipeBoostKey] = RailgunnerOverlays.SnipeBoost,
+            [RailgunnerOverlays.ActiveReloadKey] = RailgunnerOverlays.ActiveReload,
         };
 
         // Field values given to new states of a type, as the game's entity state configurations do.
@@ -40,6 +46,11 @@ namespace RoR2
             [typeof(EntityStates.Railgunner.Weapon.FirePistol)] = RailgunnerEffects.Configure,
             [typeof(EntityStates.Railgunner.Weapon.BaseWindupSnipe)] = RailgunnerEffects.Configure,
             [typeof(EntityStates.Railgunner.Weapon.BaseFireMine)] = RailgunnerEffects.Configure,
+            [typeof(EntityStates.Railgunner.Backpack.BaseCharging)] = RailgunnerOverlays.ConfigureCharging,
+            [typeof(EntityStates.Railgunner.Backpack.BaseCharged)] = RailgunnerOverlays.ConfigureCharged,
+            [typeof(EntityStates.Railgunner.Backpack.Offline)] = RailgunnerOverlays.ConfigureOffline,
+            [typeof(EntityStates.Railgunner.Reload.Boosted)] = RailgunnerOverlays.ConfigureBoosted,
+            [typeof(EntityStates.Railgunner.Reload.Reloading)] = RailgunnerOverlays.ConfigureReloading,
         };
 
         static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
