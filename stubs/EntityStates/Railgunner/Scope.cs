@@ -26,4 +26,7 @@ namespace EntityStates.Railgunner.Scope
             base.OnExit();
         }
     }
+
+    public class ActiveScopeHeavy : BaseScopeState { }
+    public class ActiveScopeLight : BaseScopeState { }
 }
