@@ -35,6 +35,7 @@ namespace RoR2
             [RailgunnerScope.HeavyOverlay] = RailgunnerScope.BuildHeavy,
             [RailgunnerScope.LightOverlay] = RailgunnerScope.BuildLight,
             [RailgunnerScope.Crosshair] = RailgunnerScope.BuildCrosshair,
+            ["RoR2/DLC1/Railgunner/RailgunnerCrosshair.prefab"] = RailgunnerCrosshair.Build,
             [RailgunnerOverlays.ChargingKey] = RailgunnerOverlays.Charging,
             [RailgunnerOverlays.ReadyKey] = RailgunnerOverlays.Ready,
             [RailgunnerOverlays.OfflineKey] = RailgunnerOverlays.Offline,
