@@ -79,15 +79,24 @@ namespace TriggerRailgunner.Tests
             Assert.Equal(head, At(model, "head").y, 2);
         }
 
+        // A pose file written for a skeleton with one bone more.
+        static void OtherSkeleton(string assets)
+        {
+            string file = Path.Combine(assets, "menu_pose.trgpose");
+            byte[] data = File.ReadAllBytes(file);
+            data[8]++;
+            File.WriteAllBytes(file, data);
+        }
+
         [Theory]
         [InlineData("mannequin", true)]
         [InlineData("lobby", true)]
         [InlineData("stage", false)]
         [InlineData("pose off", false)]
-        [InlineData("no pose file", false)]
+        [InlineData("other skeleton", false)]
         public void MenuPoseOnlyOnTheCharacterSelect(string where, bool posed)
         {
-            using var game = where == "no pose file" ? new Game(Game.AssetsCopy(a => File.Delete(Path.Combine(a, "menu_pose.trgpose")))) : new Game();
+            using var game = where == "other skeleton" ? new Game(Game.AssetsCopy(OtherSkeleton)) : new Game();
             Plugin.MenuPoseEnabled.Value = where != "pose off";
             SceneManager.LoadScene(where == "lobby" ? "lobby" : "stage");
             try
@@ -97,7 +106,7 @@ namespace TriggerRailgunner.Tests
                 Assert.True(model.GetComponent<TriggerVisual>().IsApplied);
                 Assert.Equal(posed, game.Log.Contains("Trigger artwork menu pose applied"));
                 Assert.Equal(posed ? Shift : 0f, Feet(model).x, 3);
-                Assert.Equal(where == "no pose file", game.Log.Contains("Trigger menu pose unavailable; base visual behavior retained"));
+                Assert.Equal(where == "other skeleton", game.Log.Contains("Trigger menu pose unavailable; base visual behavior retained"));
             }
             finally { SceneManager.LoadScene("title"); }
         }
