@@ -25,6 +25,8 @@ namespace EntityStates
 
     public class BaseState : EntityState
     {
+        readonly System.Collections.Generic.List<GameObject> overlays = new System.Collections.Generic.List<GameObject>();
+
         protected Transform FindModelChild(string childName)
         {
             CharacterBody body = characterBody;
@@ -69,18 +71,25 @@ namespace EntityStates
             return skins.skins[body.skinIndex].FindProjectileGhostReplacement(projectilePrefab);
         }
 
-        // The overlay goes under the HUD that follows this body; without such a HUD there is none.
+        // The overlay goes under the HUD that follows this body (without such a HUD there is none) until the state exits.
         protected GameObject AddOverlay(GameObject prefab)
         {
             if (!prefab || !gameObject) return null;
             foreach (HUD hud in HUD.readOnlyInstanceList)
-                if (hud && hud.targetBodyObject == gameObject) return Object.Instantiate(prefab, hud.transform, false);
+                if (hud && hud.targetBodyObject == gameObject)
+                {
+                    GameObject overlay = Object.Instantiate(prefab, hud.transform, false);
+                    overlays.Add(overlay);
+                    return overlay;
+                }
             return null;
         }
 
-        protected static void RemoveOverlay(GameObject overlay)
+        public override void OnExit()
         {
-            if (overlay) Object.Destroy(overlay);
+            foreach (GameObject overlay in overlays) if (overlay) Object.Destroy(overlay);
+            overlays.Clear();
+            base.OnExit();
         }
 
         // The overlay's fill images show the state's progress t (0..1).

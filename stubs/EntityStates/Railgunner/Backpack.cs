@@ -22,12 +22,6 @@ namespace EntityStates.Railgunner.Backpack
             base.FixedUpdate();
             FillOverlay(overlay, fixedAge / duration);
         }
-
-        public override void OnExit()
-        {
-            RemoveOverlay(overlay);
-            base.OnExit();
-        }
     }
 
     public class ChargeSuper : BaseCharging { }
@@ -36,19 +30,12 @@ namespace EntityStates.Railgunner.Backpack
     public abstract class BaseCharged : BaseState
     {
         public GameObject overlayPrefab;
-        GameObject overlay;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void OnEnter()
         {
             base.OnEnter();
-            overlay = AddOverlay(overlayPrefab);
-        }
-
-        public override void OnExit()
-        {
-            RemoveOverlay(overlay);
-            base.OnExit();
+            AddOverlay(overlayPrefab);
         }
     }
 
@@ -72,12 +59,6 @@ namespace EntityStates.Railgunner.Backpack
         {
             base.FixedUpdate();
             FillOverlay(overlay, fixedAge / duration);
-        }
-
-        public override void OnExit()
-        {
-            RemoveOverlay(overlay);
-            base.OnExit();
         }
     }
 }

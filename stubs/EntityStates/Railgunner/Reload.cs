@@ -33,11 +33,6 @@ namespace EntityStates.Railgunner.Reload
             if (bar) bar.SetTValue(fixedAge / duration);
         }
 
-        public override void OnExit()
-        {
-            RemoveOverlay(overlay);
-            base.OnExit();
-        }
 
         // One try per reload: inside the window (fractions of the duration) it confirms the boost.
         public bool AttemptBoost()
@@ -61,19 +56,12 @@ namespace EntityStates.Railgunner.Reload
     public class Boosted : BaseState
     {
         public GameObject overlayPrefab;
-        GameObject overlay;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void OnEnter()
         {
             base.OnEnter();
-            overlay = AddOverlay(overlayPrefab);
-        }
-
-        public override void OnExit()
-        {
-            RemoveOverlay(overlay);
-            base.OnExit();
+            AddOverlay(overlayPrefab);
         }
     }
 }

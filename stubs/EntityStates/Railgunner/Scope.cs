@@ -8,22 +8,14 @@ namespace EntityStates.Railgunner.Scope
     {
         public GameObject scopeOverlayPrefab;
         public GameObject crosshairOverridePrefab;
-        GameObject overlay, crosshair;
 
         // The scope overlay and the scoped crosshair both go under the body's HUD while the scope is up.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void OnEnter()
         {
             base.OnEnter();
-            overlay = AddOverlay(scopeOverlayPrefab);
-            crosshair = AddOverlay(crosshairOverridePrefab);
-        }
-
-        public override void OnExit()
-        {
-            RemoveOverlay(overlay);
-            RemoveOverlay(crosshair);
-            base.OnExit();
+            AddOverlay(scopeOverlayPrefab);
+            AddOverlay(crosshairOverridePrefab);
         }
     }
 
