@@ -32,8 +32,8 @@ namespace TriggerRailgunner.Tests
 
         static TriggerKillBannerView View() => Traverse.Create(typeof(TriggerKillBanner)).Field("view").GetValue<TriggerKillBannerView>();
         static bool Shown() { TriggerKillBannerView view = View(); return view && view.GetComponent<Canvas>().enabled; }
-        static List<UIVertex> Shapes() => CrosshairTests.Mesh(View().GetComponentInChildren<TriggerBannerShapes>());
-        static List<UIVertex> Text() => CrosshairTests.Mesh(View().GetComponentInChildren<TriggerBannerText>());
+        static List<UIVertex> Shapes() => Game.Mesh(View().GetComponentInChildren<TriggerBannerShapes>());
+        static List<UIVertex> Text() => Game.Mesh(View().GetComponentInChildren<TriggerBannerText>());
         static int Quads(List<UIVertex> mesh, Color32 colour) => mesh.Count(v => v.color.Equals(colour)) / 4;
 
         static void Seconds(float seconds) => Game.Frames((int)Math.Round(seconds / 0.02f), 0.02f);

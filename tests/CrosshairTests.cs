@@ -35,18 +35,6 @@ namespace TriggerRailgunner.Tests
                 && Mathf.Abs(alpha - got.a) < 1e-4f, $"want {want.r} {want.g} {want.b} {alpha}, got {got.r} {got.g} {got.b} {got.a}");
         }
 
-        internal static List<UIVertex> Mesh(Graphic g)
-        {
-            var list = new List<UIVertex>();
-            for (int i = 0; g.Populated != null && i < g.Populated.currentVertCount; i++)
-            {
-                var v = new UIVertex();
-                g.Populated.PopulateUIVertex(ref v, i);
-                list.Add(v);
-            }
-            return list;
-        }
-
         static TriggerTextGraphic Overlay(TMP_Text label) => label.GetComponentInChildren<TriggerTextGraphic>(true);
 
         [Fact]
@@ -114,7 +102,7 @@ namespace TriggerRailgunner.Tests
             Game.Frames(3);
             TMP_Text ready = Part<TMP_Text>(crosshair, "Ready Label"), marker = Part<TMP_Text>(crosshair, "Marker Label");
             Assert.False(ready.enabled);
-            List<UIVertex> mesh = Mesh(Overlay(ready));
+            List<UIVertex> mesh = Game.Mesh(Overlay(ready));
             Assert.Equal(20, mesh.Count); // "<b>READY</b>": one quad a glyph of "ready"
             Assert.Equal(30, Overlay(ready).Populated.currentIndexCount);
             for (int k = 0; k < 5; k++)
@@ -124,7 +112,7 @@ namespace TriggerRailgunner.Tests
                 Assert.Equal(new Vector4(glyph.Uv.xMax, glyph.Uv.yMax, 0f, 0f), mesh[4 * k + 2].uv0);
             }
             Assert.Equal(new Color32(255, 241, 187, 217), mesh[0].color);                     // line colour, the label's alpha
-            Assert.Equal(new Color32(255, 128, 97, 217), Mesh(Overlay(marker))[0].color);    // under Unknown: warm red
+            Assert.Equal(new Color32(255, 128, 97, 217), Game.Mesh(Overlay(marker))[0].color);    // under Unknown: warm red
             Assert.Same(Plugin.FontAsset.Atlas, Overlay(ready).mainTexture);
         }
 
@@ -142,7 +130,7 @@ namespace TriggerRailgunner.Tests
             label.horizontalAlignment = h;
             label.verticalAlignment = v;
             Game.Frames(3);
-            List<UIVertex> mesh = Mesh(Overlay(label));
+            List<UIVertex> mesh = Game.Mesh(Overlay(label));
             Assert.Equal(12, mesh.Count); // the space draws nothing
             Assert.Equal(new Vector3(x0, top - 28f), mesh[0].position);
             Assert.Equal(new Vector3(x0 + 20f, top), mesh[2].position);
@@ -155,11 +143,11 @@ namespace TriggerRailgunner.Tests
             using var game = new Game();
             GameObject body = game.Spawn();
             HUD hud = Game.Hud(body);
-            body.GetComponents<EntityStateMachine>().Single(m => m.customName == "Backpack").SetNextState(new Offline());
+            Game.Machine(body, "Backpack").SetNextState(new Offline());
             Game.Frames(3);
             TMP_Text label = hud.GetComponentsInChildren<TMP_Text>(true).Single();
             Assert.False(label.enabled);
-            List<UIVertex> mesh = Mesh(Overlay(label));
+            List<UIVertex> mesh = Game.Mesh(Overlay(label));
             Assert.Equal(4 * label.text.Length, mesh.Count);
             Assert.All(mesh, v => Assert.Equal(new Color32(244, 161, 107, 255), v.color)); // the offline gauge's orange
         }
@@ -182,7 +170,7 @@ namespace TriggerRailgunner.Tests
             if (condition == "TriggerCrosshair off") Plugin.CrosshairEnabled.Value = false;
             Game.Frames(2);
             Assert.True(label.enabled);
-            Assert.Empty(Mesh(Overlay(label)));
+            Assert.Empty(Game.Mesh(Overlay(label)));
         }
     }
 }

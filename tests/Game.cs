@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -7,6 +8,7 @@ using RoR2;
 using RoR2.UI;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
+using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
 namespace TriggerRailgunner.Tests
@@ -50,6 +52,22 @@ namespace TriggerRailgunner.Tests
         {
             ModelSkinController skins = Skins(body);
             skins.ApplySkin(Array.FindIndex(skins.skins, s => s.name == skin));
+        }
+
+        internal static EntityStateMachine Machine(GameObject body, string name) =>
+            body.GetComponents<EntityStateMachine>().Single(m => m.customName == name);
+
+        // The vertices the graphic's last rebuild drew.
+        internal static List<UIVertex> Mesh(Graphic g)
+        {
+            var list = new List<UIVertex>();
+            for (int i = 0; g.Populated != null && i < g.Populated.currentVertCount; i++)
+            {
+                var v = new UIVertex();
+                g.Populated.PopulateUIVertex(ref v, i);
+                list.Add(v);
+            }
+            return list;
         }
 
         internal static void Frames(int count, float seconds = 1f / 60f)

@@ -20,19 +20,7 @@ namespace TriggerRailgunner.Tests
         const int Unlit = 0xFFE6A2, Line = 0xFFF1BB, Orange = 0xF4A16B, Track = 0x101216, Cap = 0x24272C, Blue = 0x00AAFF,
             Window = 0xFF8A1E, Panel = 0x13171B, Gray = 0x59606A, Red = 0x8E2323, Strobe = 0xFF3B3B;
 
-        static EntityStateMachine Machine(GameObject body, string name) => body.GetComponents<EntityStateMachine>().Single(m => m.customName == name);
-
-        static List<UIVertex> Of(Graphic g, int rgb)
-        {
-            var list = new List<UIVertex>();
-            for (int i = 0; i < g.Populated.currentVertCount; i++)
-            {
-                var v = new UIVertex();
-                g.Populated.PopulateUIVertex(ref v, i);
-                if ((v.color.r << 16 | v.color.g << 8 | v.color.b) == rgb) list.Add(v);
-            }
-            return list;
-        }
+        static List<UIVertex> Of(Graphic g, int rgb) => Game.Mesh(g).FindAll(v => (v.color.r << 16 | v.color.g << 8 | v.color.b) == rgb);
 
         static (float min, float max) Span(Graphic g, int rgb) => (Of(g, rgb).Min(v => v.position.x), Of(g, rgb).Max(v => v.position.x));
 
@@ -45,7 +33,7 @@ namespace TriggerRailgunner.Tests
             using var game = new Game();
             GameObject body = game.Spawn();
             HUD hud = Game.Hud(body);
-            EntityStateMachine backpack = Machine(body, "Backpack");
+            EntityStateMachine backpack = Game.Machine(body, "Backpack");
             var charge = new ChargeSuper();
             GameObject native = charge.overlayPrefab;
             backpack.SetNextState(charge);
@@ -89,7 +77,7 @@ namespace TriggerRailgunner.Tests
             using var game = new Game();
             GameObject body = game.Spawn();
             HUD hud = Game.Hud(body);
-            Machine(body, "Weapon").SetNextState(new Boosted());
+            Game.Machine(body, "Weapon").SetNextState(new Boosted());
             Game.Frames(1);
             var frame = hud.GetComponentInChildren<TriggerBoostGraphic>();
             Assert.Equal("BarContainer", frame.transform.parent.name);
@@ -117,7 +105,7 @@ namespace TriggerRailgunner.Tests
             if (optionOff == "TriggerReloadUI") Plugin.ReloadUiEnabled.Value = false;
             EntityState s = state switch { "Charging" => new ChargeCryo(), "Reloading" => new Reloading(), "Boosted" => new Boosted(), _ => new Offline() };
             GameObject native = (GameObject)s.GetType().GetField("overlayPrefab").GetValue(s);
-            Machine(body, "Backpack").SetNextState(s);
+            Game.Machine(body, "Backpack").SetNextState(s);
             Game.Frames(2);
             Assert.Same(native, s.GetType().GetField("overlayPrefab").GetValue(s));
             Transform overlay = hud.GetComponentsInChildren<Transform>().Single(t => t.name.StartsWith(native.name));
@@ -137,7 +125,7 @@ namespace TriggerRailgunner.Tests
             {
                 var charge = new ChargeSuper();
                 GameObject native = charge.overlayPrefab;
-                Assert.Throws<InvalidOperationException>(() => Machine(body, "Backpack").SetNextState(charge));
+                Assert.Throws<InvalidOperationException>(() => Game.Machine(body, "Backpack").SetNextState(charge));
                 Assert.Same(native, charge.overlayPrefab);
             }
             finally { other.UnpatchAll("test.throwing"); }
@@ -152,7 +140,7 @@ namespace TriggerRailgunner.Tests
             GameObject body = game.Spawn();
             HUD hud = Game.Hud(body);
             var reload = new Reloading();
-            Machine(body, "Weapon").SetNextState(reload);
+            Game.Machine(body, "Weapon").SetNextState(reload);
             Game.Frames(21);
             var bar = hud.GetComponentInChildren<TriggerReloadGraphic>();
             Assert.All(bar.GetComponentInParent<ActiveReloadBarController>().GetComponentsInChildren<Image>(true), i => Assert.False(i.enabled));
@@ -186,7 +174,7 @@ namespace TriggerRailgunner.Tests
             GameObject body = game.Spawn();
             HUD hud = Game.Hud(body);
             var reload = new Reloading();
-            Machine(body, "Weapon").SetNextState(reload);
+            Game.Machine(body, "Weapon").SetNextState(reload);
             Game.Frames(20);
             var bar = hud.GetComponentInChildren<TriggerReloadGraphic>();
             Assert.NotEmpty(Of(bar, Blue));

@@ -21,7 +21,6 @@ public class ModelTests
     static Matrix4x4 Local(Transform t) => Matrix4x4.TRS(t.localPosition, t.localRotation, t.localScale);
     static Matrix4x4 Rifle(GameObject body) => Local(Visuals(body).Find("TRG_RifleDriver"));
     static Matrix4x4 Bind(GameObject body, int bone) => Visuals(body).Find("TriggerBody").GetComponent<SkinnedMeshRenderer>().sharedMesh.bindposes[bone];
-    static EntityStateMachine Machine(GameObject body, string name) => body.GetComponents<EntityStateMachine>().First(m => m.customName == name);
     static float Gap(Vector3 a, Vector3 b) => Vector3.Distance(a, b);
     static float LeftOn(GameObject body, Vector3 contact) => Gap(Palm(body, "l"), Rifle(body).MultiplyPoint3x4(contact));
 
@@ -154,7 +153,7 @@ public class ModelTests
         Plugin.ReloadGestureEnabled.Value = gesture;
         GameObject body = game.Spawn();
         Game.Frames(2);
-        Machine(body, machine).SetNextState((EntityState)Activator.CreateInstance(state));
+        Game.Machine(body, machine).SetNextState((EntityState)Activator.CreateInstance(state));
         Game.Frames(1);
         Vector3 first = Palm(body, "l");
         Game.Frames(frames - 1);
@@ -162,7 +161,7 @@ public class ModelTests
         Game.Frames(20);
         Assert.True(Gap(released, Palm(body, "l")) < 1e-4f && LeftOn(body, Support) > .1f);
         Assert.Equal(frames == 1, Gap(first, released) < 1e-4f);
-        Machine(body, machine).SetNextState(new Idle());
+        Game.Machine(body, machine).SetNextState(new Idle());
         Game.Frames(10);
         Assert.True(LeftOn(body, Support) < .02f);
     }
@@ -176,7 +175,7 @@ public class ModelTests
         GameObject body = game.Spawn();
         Game.Frames(2);
         Quaternion rest = Rifle(body).rotation;
-        EntityStateMachine weapon = Machine(body, "Weapon");
+        EntityStateMachine weapon = Game.Machine(body, "Weapon");
         var reload = new Reloading();
         weapon.SetNextState(reload);
         Game.Frames(20);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using EntityStates.Railgunner.Scope;
@@ -19,20 +20,11 @@ namespace TriggerRailgunner.Tests
         static HUD Enter(Game game, BaseScopeState state, string skin = Trigger)
         {
             HUD hud = Game.Hud(game.Spawn(skin));
-            Weapon(hud).SetNextState(state);
+            Game.Machine(hud.targetBodyObject, "Weapon").SetNextState(state);
             return hud;
         }
 
-        static EntityStateMachine Weapon(HUD hud) => hud.targetBodyObject.GetComponents<EntityStateMachine>().First(m => m.customName == "Weapon");
-
         static GenericSkill Primary(HUD hud) => hud.targetBodyObject.GetComponent<SkillLocator>().primary;
-
-        static UIVertex[] Mesh(Graphic graphic)
-        {
-            var vertices = new UIVertex[graphic.Populated.currentVertCount];
-            for (int i = 0; i < vertices.Length; i++) graphic.Populated.PopulateUIVertex(ref vertices[i], i);
-            return vertices;
-        }
 
         static Graphic Art(HUD hud, string name) => hud.GetComponentsInChildren<Graphic>(true).Single(g => g.name == name);
 
@@ -69,14 +61,14 @@ namespace TriggerRailgunner.Tests
             Assert.All(new[] { "LensMask", "FieldOfViewFrame", "Fill", "Pip", "StockCounter" }, name => Assert.True(Art(hud, name).enabled));
 
             Game.Frames(1);
-            UIVertex[] opening = Mesh(graphic);
-            Assert.True(opening.Length > 59, "the intro triangle is drawn over the scope");
+            List<UIVertex> opening = Game.Mesh(graphic);
+            Assert.True(opening.Count > 59, "the intro triangle is drawn over the scope");
             Assert.InRange(opening[0].color.a, 1, 160);
             Assert.InRange(opening[0].position.x, -23.5f, -20f);
             Assert.True(opening[27].position.x < -930f, "the side rails slide in");
             Game.Frames(12);
-            UIVertex[] open = Mesh(graphic);
-            Assert.Equal(59, open.Length);
+            List<UIVertex> open = Game.Mesh(graphic);
+            Assert.Equal(59, open.Count);
             Assert.Equal(new Vector3(-24f, -1.5f), open[0].position);
             Assert.Equal(new Vector3(-900f, -300f), open[27].position);
             Assert.Equal(255, open[0].color.a);
@@ -84,19 +76,19 @@ namespace TriggerRailgunner.Tests
 
             Primary(hud).stock = 0;
             Game.Frames(1);
-            UIVertex[] kick = Mesh(graphic);
-            Assert.Equal(59 + 12 * 4, kick.Length);
+            List<UIVertex> kick = Game.Mesh(graphic);
+            Assert.Equal(59 + 12 * 4, kick.Count);
             Assert.True(kick[0].position.x < -24.05f, "the reticle kicks outward");
             Assert.InRange(kick[24].color.a, 90, 130);
             Game.Frames(20);
-            Assert.Equal(59, Mesh(graphic).Length);
-            Assert.InRange(Mesh(graphic)[24].color.a, 100, 104);
+            Assert.Equal(59, Game.Mesh(graphic).Count);
+            Assert.InRange(Game.Mesh(graphic)[24].color.a, 100, 104);
 
             Plugin.ScopeOpacity.Value = 0.5f;
             Game.Frames(1);
-            Assert.InRange(Mesh(graphic)[0].color.a, 127, 128);
+            Assert.InRange(Game.Mesh(graphic)[0].color.a, 127, 128);
 
-            Weapon(hud).SetNextState(null);
+            Game.Machine(hud.targetBodyObject, "Weapon").SetNextState(null);
             Game.Frames(1);
             Assert.Equal(0, hud.transform.childCount);
         }
@@ -125,13 +117,13 @@ namespace TriggerRailgunner.Tests
             HUD hud = Enter(game, new ActiveScopeHeavy());
             Game.Frames(1);
             var graphic = hud.GetComponentInChildren<TriggerScopeGraphic>();
-            Assert.Equal(59, Mesh(graphic).Length);
-            Assert.Equal(new Vector3(-24f, -1.5f), Mesh(graphic)[0].position);
-            Assert.Equal(255, Mesh(graphic)[0].color.a);
+            Assert.Equal(59, Game.Mesh(graphic).Count);
+            Assert.Equal(new Vector3(-24f, -1.5f), Game.Mesh(graphic)[0].position);
+            Assert.Equal(255, Game.Mesh(graphic)[0].color.a);
             Primary(hud).stock = 0;
             Game.Frames(1);
-            Assert.Equal(59, Mesh(graphic).Length);
-            Assert.Equal(new Vector3(-24f, -1.5f), Mesh(graphic)[0].position);
+            Assert.Equal(59, Game.Mesh(graphic).Count);
+            Assert.Equal(new Vector3(-24f, -1.5f), Game.Mesh(graphic)[0].position);
         }
 
         static void Fail() => throw new InvalidOperationException("scope failed");
@@ -163,7 +155,7 @@ namespace TriggerRailgunner.Tests
             Game.Frames(1);
             TriggerWeakPointGraphic[] graphics = hud.GetComponentsInChildren<TriggerWeakPointGraphic>();
             Assert.Equal(2, graphics.Length);
-            UIVertex core = Mesh(graphics[0])[^3];
+            UIVertex core = Game.Mesh(graphics[0])[^3];
             Assert.True(core.position.x > 4f, "the marker starts turned by 120 degrees");
             Assert.Equal(0, core.color.a);
 
@@ -175,14 +167,14 @@ namespace TriggerRailgunner.Tests
                 Transform scaler = graphic.transform.parent, marker = scaler.parent;
                 Assert.Equal("Scaler", scaler.name);
                 Assert.All(marker.GetComponentsInChildren<Image>(true), image => Assert.False(image.enabled));
-                core = Mesh(graphic)[^3];
+                core = Game.Mesh(graphic)[^3];
                 Assert.Equal(0f, core.position.x, 2);
                 Assert.Equal(marker.Find("Center").gameObject.activeSelf ? -8.19f : -5.63f, core.position.y, 2);
             }
 
             aimed.transform.position = new Vector3(-3f, 1f, 10f);
             Game.Frames(6);
-            Assert.All(hud.GetComponentsInChildren<TriggerWeakPointGraphic>(), g => Assert.Equal(-5.63f, Mesh(g)[^3].position.y, 2));
+            Assert.All(hud.GetComponentsInChildren<TriggerWeakPointGraphic>(), g => Assert.Equal(-5.63f, Game.Mesh(g)[^3].position.y, 2));
         }
 
         [Theory]
@@ -194,7 +186,7 @@ namespace TriggerRailgunner.Tests
             HUD hud = Enter(game, (BaseScopeState)Activator.CreateInstance(scope));
             Targets(hud, new Vector3(3f, 1f, 10f));
             Game.Frames(30);
-            Color32 line = Mesh(hud.GetComponentInChildren<TriggerWeakPointGraphic>())[12].color;
+            Color32 line = Game.Mesh(hud.GetComponentInChildren<TriggerWeakPointGraphic>())[12].color;
             Assert.Equal((r, g, b), (line.r, line.g, line.b));
         }
 

@@ -43,7 +43,7 @@ namespace TriggerRailgunner.Tests
         }
 
         static GameObject Asset(string name) => Addressables.LoadAssetAsync<GameObject>(Root + name + ".prefab").WaitForCompletion();
-        static void Enter(GameObject body, string machine, EntityState state) => body.GetComponents<EntityStateMachine>().Single(m => m.customName == machine).SetNextState(state);
+        static void Enter(GameObject body, string machine, EntityState state) => Game.Machine(body, machine).SetNextState(state);
         static GameObject[] Roots() => SceneManager.GetActiveScene().GetRootGameObjects();
         static string[] Spawned(GameObject body) => Roots().Select(g => g.name).Concat(Game.Model(body).GetComponentsInChildren<Transform>(true).Select(t => t.name)).ToArray();
         static T Part<T>(GameObject body, string name) where T : Component => Game.Model(body).GetComponentsInChildren<T>(true).SingleOrDefault(c => c.name == name);
