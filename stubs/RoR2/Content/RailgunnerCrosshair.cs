@@ -25,16 +25,8 @@ namespace RoR2
             return root;
         }
 
-        static GameObject Node(string name, Transform parent, Vector2 size, Vector2 position, params System.Type[] components)
-        {
-            var go = new GameObject(name, components);
-            var rt = (RectTransform)go.AddComponent<RectTransform>();
-            if (parent) rt.SetParent(parent, false);
-            rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);
-            rt.sizeDelta = size;
-            rt.anchoredPosition = position;
-            return go;
-        }
+        static GameObject Node(string name, Transform parent, Vector2 size, Vector2 position, params System.Type[] components) =>
+            StandInContent.UiNode(name, parent, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), position, size, components);
 
         static void Picture(string name, Transform parent, Vector2 size, Vector2 position, Color color) =>
             Node(name, parent, size, position, typeof(CanvasRenderer), typeof(Image)).GetComponent<Image>().color = color;

@@ -71,16 +71,8 @@ namespace RoR2
             label.verticalAlignment = VerticalAlignmentOptions.Middle;
         }
 
-        static GameObject Node(string name, GameObject parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, Vector2 size, Type graphic = null)
-        {
-            var go = graphic == null ? new GameObject(name, typeof(RectTransform)) : new GameObject(name, typeof(RectTransform), typeof(CanvasRenderer), graphic);
-            var rect = (RectTransform)go.transform;
-            if (parent) rect.SetParent(parent.transform, false);
-            rect.anchorMin = anchorMin;
-            rect.anchorMax = anchorMax;
-            rect.anchoredPosition = position;
-            rect.sizeDelta = size;
-            return go;
-        }
+        static GameObject Node(string name, GameObject parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, Vector2 size, Type graphic = null) =>
+            StandInContent.UiNode(name, parent ? parent.transform : null, anchorMin, anchorMax, position, size,
+                graphic == null ? Type.EmptyTypes : new[] { typeof(CanvasRenderer), graphic });
     }
 }

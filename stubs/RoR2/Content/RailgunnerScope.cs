@@ -72,20 +72,12 @@ namespace RoR2
 
         static Vector2 Half => new Vector2(0.5f, 0.5f);
 
-        static RectTransform Rect(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 sizeDelta)
-        {
-            var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
-            rect.SetParent(parent, false);
-            rect.anchorMin = anchorMin;
-            rect.anchorMax = anchorMax;
-            rect.sizeDelta = sizeDelta;
-            return rect;
-        }
+        static RectTransform Rect(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 sizeDelta) =>
+            (RectTransform)StandInContent.UiNode(name, parent, anchorMin, anchorMax, Vector2.zero, sizeDelta).transform;
 
         static Image Art(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 sizeDelta, Color color)
         {
-            Image image = Rect(name, parent, anchorMin, anchorMax, sizeDelta).gameObject.AddComponent<Image>();
-            image.gameObject.AddComponent<CanvasRenderer>();
+            Image image = StandInContent.UiNode(name, parent, anchorMin, anchorMax, Vector2.zero, sizeDelta, typeof(CanvasRenderer), typeof(Image)).GetComponent<Image>();
             image.color = color;
             return image;
         }

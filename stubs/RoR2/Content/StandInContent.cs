@@ -1,6 +1,7 @@
 // Stand-in for Risk of Rain 2's asset bundles: the game content the plugin loads, built in code (plain; not the game's assets).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using EntityStates;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -78,6 +79,19 @@ namespace RoR2
             try { asset = build(); }
             finally { Host.BuildingAssets = building; }
             return loaded[key] = asset;
+        }
+
+        // An element of the game's interface: laid out in its parent, with the given components.
+        internal static GameObject UiNode(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, Vector2 size, params Type[] components)
+        {
+            var go = new GameObject(name, components.Prepend(typeof(RectTransform)).ToArray());
+            var rect = (RectTransform)go.transform;
+            if (parent) rect.SetParent(parent, false);
+            rect.anchorMin = anchorMin;
+            rect.anchorMax = anchorMax;
+            rect.anchoredPosition = position;
+            rect.sizeDelta = size;
+            return go;
         }
 
         // Forgets the built assets, so that the next load builds them afresh (as a new game start would load them).
