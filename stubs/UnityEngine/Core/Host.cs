@@ -123,7 +123,7 @@ namespace UnityEngine
                 foreach (Behaviour b in all.OfType<Behaviour>())
                     if (b.enableCalled) { b.enableCalled = false; Send(b, "OnDisable"); }
                 foreach (Behaviour b in all.OfType<Behaviour>()) if (b.awoken) Send(b, "OnDestroy");
-                foreach (Transform t in go.GetComponentsInChildren<Transform>(true)) t.gameObject.destroyed = true;
+                foreach (Transform t in all.OfType<Transform>()) t.gameObject.destroyed = true;
                 foreach (Component c in all) c.destroyed = true;
                 go.m_Transform.Link(null);
                 objects.RemoveAll(o => o.destroyed);
