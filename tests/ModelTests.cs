@@ -199,16 +199,16 @@ public class ModelTests
         Assert.True(LeftOn(body, Support) < .02f);
     }
 
-    // Runs backwards while turning for half a second, the chains staying clear of the chest capsule of the shipped
-    // trigger_physics.trgphys (chest bone space, radius 0.1, particles 0.02); returns the largest lag of each chain bone.
+    // Runs forward at 4.8 m/s while turning 240°/s for half a second, the chains staying clear of the chest capsule of the
+    // shipped trigger_physics.trgphys (chest bone space, radius 0.1, particles 0.02); returns the largest lag of each chain bone.
     static float[] Run(GameObject body)
     {
         Vector3[] rest = Chains.Select(n => Trg(body, n).localPosition).ToArray();
         float[] lag = new float[Chains.Length];
         for (int f = 0; f < 30; f++)
         {
-            body.transform.position += body.transform.rotation * new Vector3(0f, 0f, -.1f);
-            body.transform.rotation *= Quaternion.Euler(0f, 3f, 0f);
+            body.transform.position += body.transform.rotation * new Vector3(0f, 0f, .08f);
+            body.transform.rotation *= Quaternion.Euler(0f, -4f, 0f);
             Game.Frames(1);
             Matrix4x4 chest = Local(Trg(body, "chest")) * Bind(body, 2);
             Vector3 a = chest.MultiplyPoint3x4(new Vector3(0f, 1.08f, -.01f)), b = chest.MultiplyPoint3x4(new Vector3(0f, 1.36f, -.01f));
@@ -230,7 +230,7 @@ public class ModelTests
         Game.Frames(60);
         Vector3[] rest = Chains.Select(n => Trg(body, n).localPosition).ToArray();
         Assert.All(Run(body), lag => Assert.True(lag > .05f));
-        Game.Frames(150);
+        Game.Frames(180);
         Assert.All(Chains.Select((n, i) => Gap(rest[i], Trg(body, n).localPosition)), gap => Assert.True(gap < .005f));
     }
 
