@@ -140,19 +140,22 @@ public class ModelTests
         Assert.True(Gap(rifle.MultiplyPoint3x4(Rear) + Plugin.WeaponOffset.Value, Rifle(body).MultiplyPoint3x4(Rear)) < 1e-4f);
     }
 
-    // The left hand lets go (over about 0.09 s when detached, at once when the hold is released) and takes the rifle again after.
+    // The left hand lets go (over about 0.09 s when detached, at once when the hold is released) and takes the rifle again after;
+    // when it fades back, its first tenth of the way moves the rifle, and a bent animated elbow, only a little.
     [Theory]
     [InlineData("Weapon", typeof(FireMineBlinding), 6, true)]
+    [InlineData("Weapon", typeof(FireMineBlinding), 6, true, -100f)]
     [InlineData("Weapon", typeof(ActiveReload), 6, true)]
     [InlineData("Weapon", typeof(Reloading), 6, false)]
     [InlineData("Body", typeof(GenericCharacterDeath), 1, true)]
     [InlineData("Body", typeof(EmoteState), 1, true)]
-    public void TheLeftHandLetsGoInTheseStates(string machine, Type state, int frames, bool gesture)
+    public void TheLeftHandLetsGoInTheseStates(string machine, Type state, int frames, bool gesture, float bend = 0f)
     {
         using var game = new Game();
         Plugin.ReloadGestureEnabled.Value = gesture;
         GameObject body = game.Spawn();
         Game.Frames(2);
+        Native(body, "lower_arm.l").localRotation = Quaternion.Euler(bend, 0f, 0f);
         Game.Machine(body, machine).SetNextState((EntityState)Activator.CreateInstance(state));
         Game.Frames(1);
         Vector3 first = Palm(body, "l");
@@ -161,8 +164,12 @@ public class ModelTests
         Game.Frames(20);
         Assert.True(Gap(released, Palm(body, "l")) < 1e-4f && LeftOn(body, Support) > .1f);
         Assert.Equal(frames == 1, Gap(first, released) < 1e-4f);
+        Vector3 elbow = Trg(body, "lower_arm.l").localPosition, rifle = Rifle(body).GetColumn(3);
         Game.Machine(body, machine).SetNextState(new Idle());
-        Game.Frames(10);
+        Game.Frames(1);
+        if (frames > 1) Assert.True(Gap(rifle, Rifle(body).GetColumn(3)) < .03f);
+        if (bend != 0f) Assert.True(Gap(elbow, Trg(body, "lower_arm.l").localPosition) < .003f);
+        Game.Frames(9);
         Assert.True(LeftOn(body, Support) < .02f);
     }
 

@@ -97,7 +97,7 @@ namespace TriggerRailgunner
 				float along = (A * A + distance * distance - B * B) / (2f * distance);
 				// The current elbow plus the plane hint defines the bend. If that
 				// vanishes, fall back to forward, then to right.
-				Vector3 towardHint = Vector3.ProjectOnPlane(elbow - shoulder, direction) + Vector3.ProjectOnPlane(hint, direction) * (A * 0.28f);
+				Vector3 towardHint = Vector3.ProjectOnPlane(elbow - shoulder, direction) + Vector3.ProjectOnPlane(hint, direction) * (A * 0.28f * weight);
 				if (towardHint.sqrMagnitude < 0.00000001f) towardHint = Vector3.ProjectOnPlane(Vector3.forward, direction);
 				if (towardHint.sqrMagnitude < 0.00000001f) towardHint = Vector3.ProjectOnPlane(Vector3.right, direction);
 				Vector3 newElbow = shoulder + direction * along + towardHint.normalized * Mathf.Sqrt(Mathf.Max(0f, A * A - along * along));
@@ -152,7 +152,7 @@ namespace TriggerRailgunner
 		{
 			return Apply(rotation, gunScale, rear, leftWeight, hold, SupportContact, ReloadGesture.HoldPalm);
 		}
-		// Pull the rear grip into reach of both shoulders, then solve each arm
+		// Pull the rear grip into reach of both shoulders, the left by its weight, then solve each arm
 		// so its palm contact lands on the weapon.
 		internal Matrix4x4 Apply(Quaternion rotation, float gunScale, Vector3 rear, float leftWeight, bool hold, Vector3 leftContact, Quaternion leftPalmLocal)
 		{
@@ -169,11 +169,13 @@ namespace TriggerRailgunner
 			Vector3 support = rotation * ((leftContact - RearContact) * gunScale);
 			Vector3 rightCenter = Position(right.Upper) + rightContact;
 			Vector3 leftCenter = Position(left.Upper) - support + leftContactOffset;
+			Vector3 free = InReach(rear, rightCenter, right.MaxReach * rig.Scale);
 			for (int n = 0; n < 32; n++)
 			{
 				rear = InReach(rear, rightCenter, right.MaxReach * rig.Scale);
 				if (leftWeight > 0.001f) rear = InReach(rear, leftCenter, left.MaxReach * rig.Scale);
 			}
+			rear = Vector3.Lerp(free, rear, leftWeight);
 			right.Solve(rear - rightContact, rightHand, -headVector + shoulders * 0.3f, 1f);
 			if (leftWeight > 0.001f) left.Solve(rear + support - leftContactOffset, leftHand, -headVector - shoulders * 0.2f, leftWeight);
 			return WeaponMatrix(rear, rotation, gunScale);
