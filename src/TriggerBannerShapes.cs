@@ -91,7 +91,7 @@ namespace TriggerRailgunner
             for (int k = 0; k < 3; k++)
             {
                 float rad = (-90f + k * 120f) * Mathf.Deg2Rad;
-                vh.AddVert((Vector3)(c + new Vector2(Mathf.Cos(rad), Mathf.Sin(rad)) * s), col, Vector2.zero);
+                vh.AddVert(c + new Vector2(Mathf.Cos(rad), Mathf.Sin(rad)) * s, col, Vector2.zero);
             }
 
             vh.AddTriangle(i, i + 1, i + 2);

@@ -11,7 +11,7 @@ namespace TriggerRailgunner
 
         internal TriggerKillBannerView View;
 
-        public override Texture mainTexture => Plugin.FontAsset == null ? Texture2D.whiteTexture : (Texture)Plugin.FontAsset.Atlas;
+        public override Texture mainTexture => Plugin.FontAsset == null ? Texture2D.whiteTexture : Plugin.FontAsset.Atlas;
 
         protected override void OnPopulateMesh(VertexHelper vh)
         {

@@ -7,8 +7,8 @@ using UnityEngine.UI;
 namespace TriggerRailgunner {
     public sealed class TriggerChargeGraphic : MaskableGraphic {
         static readonly Color Line = new Color(1f, .94509804f, .73333335f), Gold = new Color(1f, .9019608f, .63529414f), Orange = new Color(.95686275f, .6313726f, .41960785f);
-        static readonly FieldInfo ImagesField = typeof(ImageFillController).GetField("images", BindingFlags.Instance|BindingFlags.NonPublic|BindingFlags.Public);
-        static readonly FieldInfo ScalarField = typeof(ImageFillController).GetField("fillScalar", BindingFlags.Instance|BindingFlags.NonPublic|BindingFlags.Public);
+        static readonly FieldInfo ImagesField = typeof(ImageFillController).GetField("images", Flags);
+        static readonly FieldInfo ScalarField = typeof(ImageFillController).GetField("fillScalar", Flags);
         const int Charging=0, Ready=1, Offline=2;
         const BindingFlags Flags = BindingFlags.Instance|BindingFlags.NonPublic|BindingFlags.Public;
         ImageFillController fill; VertexHelper vh; int mode = -1;
@@ -18,7 +18,7 @@ namespace TriggerRailgunner {
         void Resolve() {
             fill = GetComponentInParent<ImageFillController>();
             mode = Charging;
-            for (Transform t = transform; (bool)t; t = t.parent) {
+            for (Transform t = transform; t; t = t.parent) {
                 if (t.name.Contains("Offline")) { mode = Offline; return; }
                 if (t.name.Contains("Ready")) { mode = Ready; return; }
             }
@@ -52,17 +52,17 @@ namespace TriggerRailgunner {
             Seg(new Vector2(xa + cut, y1), new Vector2(xa + cut + 8f, y1), w, Orange, .8f, false);
             Seg(new Vector2(xb - cut - 8f, y0), new Vector2(xb - cut, y0), w, Orange, .8f, false);
 
-            float bottom = y1 - 12f, top = y0 + 12f, pulse = ready ? .8f + .2f * Mathf.Sin(time * 7f) : 1f;
+            float top = y1 - 12f, bottom = y0 + 12f, pulse = ready ? .8f + .2f * Mathf.Sin(time * 7f) : 1f;
             const int segments = 16;
             float lit = ready ? segments : t * segments;
             for (int i = 0; i < segments; i++) {
-                float y = Mathf.Lerp(top, bottom, i / (float)(segments - 1)), inset = i % 4 == 0 ? 10f : 16f;
+                float y = Mathf.Lerp(bottom, top, i / (float)(segments - 1)), inset = i % 4 == 0 ? 10f : 16f;
                 inset = Mathf.Min(inset, (xb - xa) * .3f);
                 float local = Mathf.Clamp01(lit - i), alpha = Mathf.Lerp(.16f, .95f * pulse, local);
                 Seg(new Vector2(xa + inset, y), new Vector2(xb - inset, y), i % 4 == 0 ? 1.6f : 1.1f,
                     local > 0f ? Line : Gold, alpha, local > 0f);
             }
-            float pointer = ready ? bottom : Mathf.Lerp(top, bottom, Mathf.Clamp01(lit / segments));
+            float pointer = ready ? top : Mathf.Lerp(bottom, top, Mathf.Clamp01(lit / segments));
             Triangle(new Vector2(xa - 9f, pointer), 5f, Vector2.right, Orange, .9f);
             if (ready) {
                 float g = Mathf.Lerp(xa + 2f, xb - 2f, t);

@@ -11,7 +11,6 @@ namespace TriggerRailgunner
     internal static class TriggerKillBanner
     {
         private const float DeathWindow = 1.2f;
-        private const int SniperColor = 12;
         private static TriggerKillBannerView view;
         private static bool warned;
         private static int logged;
@@ -50,7 +49,7 @@ namespace TriggerRailgunner
             try
             {
                 if (!Plugin.KillBanner.Value || msg == null || !msg.victim) { return; }
-                if (msg.damageColorIndex != (DamageColorIndex)SniperColor ||
+                if (msg.damageColorIndex != DamageColorIndex.Sniper ||
                     !IsLocalTrigger(msg.attacker))
                 { return; }
                 HealthComponent health = msg.victim.GetComponent<HealthComponent>();
@@ -72,7 +71,7 @@ namespace TriggerRailgunner
                 if (!Plugin.KillBanner.Value || report == null || report.damageInfo == null ||
                     !report.victim)
                 { return; }
-                if (report.damageInfo.damageColorIndex != (DamageColorIndex)SniperColor ||
+                if (report.damageInfo.damageColorIndex != DamageColorIndex.Sniper ||
                     !IsLocalTrigger(report.damageInfo.attacker))
                 { return; }
                 Ensure();
