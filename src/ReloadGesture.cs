@@ -46,24 +46,24 @@ namespace TriggerRailgunner
 
 		internal void Update(EntityStateMachine[] machines, float dt)
 		{
-			EntityStates.EntityState rld = null, bst = null;
+			EntityStates.EntityState reload = null, confirm = null;
 			if (machines != null) foreach (EntityStateMachine m in machines) if (m)
 			{
-				if (m.state is EntityStates.Railgunner.Reload.Reloading) rld = m.state;
-				else if (m.state is EntityStates.Railgunner.Reload.BoostConfirm) bst = m.state;
+				if (m.state is EntityStates.Railgunner.Reload.Reloading) reload = m.state;
+				else if (m.state is EntityStates.Railgunner.Reload.BoostConfirm) confirm = m.state;
 			}
-			if (rld != null && rld != lastReload)
+			if (reload != null && reload != lastReload)
 			{
-				lastReload = rld; attemptedSeen = false;
+				lastReload = reload; attemptedSeen = false;
 				if (phase == Phase.Idle || phase == Phase.Return) Go(Phase.Reach);
 			}
-			if (bst != null && bst != lastConfirm) { lastConfirm = bst; Go(Phase.Slap); Kick(4.5f); }
-			if (rld != null && !attemptedSeen && Attempted(rld) && phase != Phase.Slap)
+			if (confirm != null && confirm != lastConfirm) { lastConfirm = confirm; Go(Phase.Slap); Kick(4.5f); }
+			if (reload != null && !attemptedSeen && Attempted(reload) && phase != Phase.Slap)
 			{
 				attemptedSeen = true;
 				Go(Phase.Miss);
 			}
-			if (rld == null && bst == null && (phase == Phase.Reach || phase == Phase.Ready || phase == Phase.Miss))
+			if (reload == null && confirm == null && (phase == Phase.Reach || phase == Phase.Ready || phase == Phase.Miss))
 			{
 				// Reload has ended and no confirm arrived: the cell seated or was
 				// cancelled.
@@ -94,7 +94,7 @@ namespace TriggerRailgunner
 					{
 						float k = Ease((t - 0.07f) / 0.13f);
 						c = Seat - new Vector3(0f, 0.012f, 0f)
-							+ new Vector3(0.006f * Mathf.Sin(k * 18f) * (1f - k), -0.030f * k, 0.035f * Mathf.Sin(k * 3.1415927f));
+							+ new Vector3(0.006f * Mathf.Sin(k * 18f) * (1f - k), -0.030f * k, 0.035f * Mathf.Sin(k * Mathf.PI));
 					}
 					else c = Vector3.Lerp(Seat - new Vector3(0f, 0.042f, 0f), Under, Ease((t - 0.20f) / 0.15f));
 					break;

@@ -43,13 +43,13 @@ namespace TriggerRailgunner
 					+ 2f * upperLength * lowerLength * Mathf.Cos(0.31415927f));
 				// Model approximation: middle1 -> hand gives the finger axis, and
 				// index1 -> pinky1 the knuckle line; their cross product is the palm normal.
-				Vector3 inward = b[middle].Position - b[Hand].Position;
+				Vector3 fingerAxis = b[middle].Position - b[Hand].Position;
 				Vector3 across = b[index].Position - b[pinky].Position;
-				Vector3 normal = Vector3.Cross(inward, across).normalized * (side == "l" ? -1f : 1f);
-				Quaternion skeletalHand = Quaternion.LookRotation(inward, normal);
+				Vector3 normal = Vector3.Cross(fingerAxis, across).normalized * (side == "l" ? -1f : 1f);
+				Quaternion skeletalHand = Quaternion.LookRotation(fingerAxis, normal);
 				Matrix4x4 binding = rig.Bindposes[Hand].inverse;
 				PalmToBone = Quaternion.Inverse(skeletalHand) * binding.rotation;
-				Vector3 center = b[Hand].Position + inward * 0.45f;
+				Vector3 center = b[Hand].Position + fingerAxis * 0.45f;
 				center += normal * (side == "l" ? 0.014f : 0.012f);
 				ContactLocal = rig.Bindposes[Hand].MultiplyPoint3x4(center);
 				string helper = side == "l" ? "左腕補助" : "右腕補助";

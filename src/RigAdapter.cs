@@ -181,20 +181,20 @@ namespace TriggerRailgunner
                 string s = k == 0 ? "r" : "l";
                 int hand = Index("hand." + s), middle = Index("middle1." + s), index = Index("index1." + s), pinky = Index("pinky1." + s);
                 if (hand < 0 || middle < 0 || index < 0 || pinky < 0) { palmFrame = null; return; }
-                Vector3 fX = data.Bones[middle].Position - data.Bones[hand].Position;
+                Vector3 fingerAxis = data.Bones[middle].Position - data.Bones[hand].Position;
                 Vector3 span = data.Bones[index].Position - data.Bones[pinky].Position;
-                Vector3 palm = Vector3.Cross(fX, span).normalized * (k == 1 ? -1f : 1f);
-                palmFrame[k] = Quaternion.LookRotation(fX, palm);
+                Vector3 palm = Vector3.Cross(fingerAxis, span).normalized * (k == 1 ? -1f : 1f);
+                palmFrame[k] = Quaternion.LookRotation(fingerAxis, palm);
                 // a slightly closed fist spans from the digit base to the
                 // second knuckle; the dorsum is offset along the palm normal.
-                palmContact[k] = fX * .45f + palm * (k == 1 ? .014f : .012f);
+                palmContact[k] = fingerAxis * .45f + palm * (k == 1 ? .014f : .012f);
             }
         }
         void HandOn(int k, Vector3 grip, Quaternion rifle, out Vector3 position, out Quaternion rotation)
         {
             Quaternion wrist = rifle * (k == 0
                 ? Quaternion.LookRotation(Vector3.forward, -Vector3.right)
-                : Quaternion.LookRotation(new Vector3(.94f, 0f, .342f), Vector3.up));
+                : ReloadGesture.HoldPalm);
             rotation = wrist * Quaternion.Inverse(palmFrame[k]);
             position = grip - rotation * palmContact[k];
         }
@@ -337,8 +337,8 @@ namespace TriggerRailgunner
                     continue;
                 }
                 Vector3 angles = euler[k] * amplitude;
-                Vector3 current = m.MultiplyVector(Vector3.up), cross = m.MultiplyVector(Vector3.right), front = m.MultiplyVector(Vector3.forward);
-                Quaternion r = Quaternion.AngleAxis(angles.y, current.normalized) * Quaternion.AngleAxis(angles.x, cross.normalized) * Quaternion.AngleAxis(angles.z, front.normalized);
+                Vector3 boneUp = m.MultiplyVector(Vector3.up), boneRight = m.MultiplyVector(Vector3.right), boneForward = m.MultiplyVector(Vector3.forward);
+                Quaternion r = Quaternion.AngleAxis(angles.y, boneUp.normalized) * Quaternion.AngleAxis(angles.x, boneRight.normalized) * Quaternion.AngleAxis(angles.z, boneForward.normalized);
                 idleDelta[k] = About(pivot, r);
             }
             for (int mask = 0; mask < 64; mask++)
@@ -368,11 +368,11 @@ namespace TriggerRailgunner
             if (a < 1e-5f || b < 1e-5f || dir.sqrMagnitude < 1e-10f) return;
             Vector3 u = dir.normalized;
             float reach = Mathf.Clamp(dir.magnitude, Mathf.Abs(a - b) + 1e-4f, a + b - 1e-4f);
-            Vector3 along = elbowAnchor - shoulder - u * Vector3.Dot(elbowAnchor - shoulder, u);
-            if (along.sqrMagnitude < 1e-10f) return;
-            along.Normalize();
-            float along_c = Mathf.Clamp((a * a + reach * reach - b * b) / (2f * a * reach), -1f, 1f);
-            Vector3 elbow = shoulder + u * (a * along_c) + along * (a * Mathf.Sqrt(1f - along_c * along_c));
+            Vector3 bendDirection = elbowAnchor - shoulder - u * Vector3.Dot(elbowAnchor - shoulder, u);
+            if (bendDirection.sqrMagnitude < 1e-10f) return;
+            bendDirection.Normalize();
+            float cosShoulder = Mathf.Clamp((a * a + reach * reach - b * b) / (2f * a * reach), -1f, 1f);
+            Vector3 elbow = shoulder + u * (a * cosShoulder) + bendDirection * (a * Mathf.Sqrt(1f - cosShoulder * cosShoulder));
             Matrix4x4 toward = About(shoulder, Quaternion.FromToRotation(elbowAnchor - shoulder, elbow - shoulder));
             Vector3 wrist = toward.MultiplyPoint3x4(wristAnchor);
             Matrix4x4 fore = About(elbow, Quaternion.FromToRotation(wrist - elbow, target - elbow));
@@ -408,7 +408,7 @@ namespace TriggerRailgunner
             int parent = data.Bones[i].Parent;
             Matrix4x4 origin = pose[parent] * sourceInverse[parent] * sourceInverse[i].inverse;
             Matrix4x4 rest = origin * sourceInverse[i];
-            Vector3 pivot = (Vector3)origin.GetColumn(3);
+            Vector3 pivot = origin.GetColumn(3);
             Vector3 from = rest.MultiplyPoint3x4(restAim) - pivot, to = simAim - pivot;
             Quaternion delta = from.sqrMagnitude < 1e-12f || to.sqrMagnitude < 1e-12f
                 ? Quaternion.identity

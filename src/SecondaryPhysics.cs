@@ -89,31 +89,31 @@ namespace TriggerRailgunner
             for (int i = 0; i < linkCount; i++)
                 links[i] = new Link { A = Index(r.ReadInt32(), n), B = Index(r.ReadInt32(), n), Rest = r.ReadSingle(), Compliance = r.ReadSingle(), Unilateral = r.ReadByte() != 0 };
 
-            int cCount = Count(r, 4096);
-            capsules = new Capsule[cCount];
-            for (int i = 0; i < cCount; i++)
+            int capsuleCount = Count(r, 4096);
+            capsules = new Capsule[capsuleCount];
+            for (int i = 0; i < capsuleCount; i++)
                 capsules[i] = new Capsule { Bone = Index(r.ReadInt32(), boneCount), A = V3(r), B = V3(r), Radius = r.ReadSingle() };
             ignore = new int[n][];
             for (int i = 0; i < n; i++)
             {
-                int m = Count(r, cCount);
+                int m = Count(r, capsuleCount);
                 ignore[i] = new int[m];
-                for (int j = 0; j < m; j++) ignore[i][j] = Index(r.ReadInt32(), cCount);
+                for (int j = 0; j < m; j++) ignore[i][j] = Index(r.ReadInt32(), capsuleCount);
             }
             capeRadius = r.ReadSingle();
             chestBone = Index(r.ReadInt32(), boneCount);
             if (r.BaseStream.Position != r.BaseStream.Length) throw new InvalidDataException("Unexpected physics data");
 
-            int capeCount = 0, hairCount = 0, boneCount2 = 0;
+            int capeCount = 0, hairCount = 0, drivenBoneCount = 0;
             foreach (var p in parts)
             {
                 if (p.Group == 2) capeCount++;
                 if (p.LongHair && !p.Fixed) hairCount++;
-                if (!p.Tail) boneCount2++;
+                if (!p.Tail) drivenBoneCount++;
             }
             capeParticles = new int[capeCount];
             longHair = new int[hairCount];
-            boneOrder = new int[boneCount2];
+            boneOrder = new int[drivenBoneCount];
             {
                 int a = 0, b = 0, c = 0;
                 for (int i = 0; i < n; i++)
@@ -126,7 +126,7 @@ namespace TriggerRailgunner
             x = new Vector3[n]; prev = new Vector3[n]; from = new Vector3[n];
             shown = new Vector3[n]; before = new Vector3[n];
             anim = new Vector3[n]; rigid = new Vector3[n]; contact = new Vector3[n];
-            lambda = new float[linkCount]; colA = new Vector3[cCount]; colB = new Vector3[cCount]; colR = new float[cCount];
+            lambda = new float[linkCount]; colA = new Vector3[capsuleCount]; colB = new Vector3[capsuleCount]; colR = new float[capsuleCount];
         }
 
         private static int Count(BinaryReader r, int max)
@@ -226,8 +226,8 @@ namespace TriggerRailgunner
             }
             Vector3 worldVel = (newPos - lastWorldPos) / wallDelta;
             var inverseRot = Quaternion.Inverse(newRot);
-            Vector3 next = inverseRot * worldVel;
-            Vector3 windVec = next - inverseRot * lastWorldVel;
+            Vector3 localVelocity = inverseRot * worldVel;
+            Vector3 velocityChange = localVelocity - inverseRot * lastWorldVel;
             Quaternion dq = Quaternion.Inverse(lastWorldRot) * newRot;
             dq.ToAngleAxis(out float angleDeg, out Vector3 axis);
             if (angleDeg > 180f) angleDeg -= 360f;
@@ -238,8 +238,8 @@ namespace TriggerRailgunner
             omegaPrev = omegaSmooth;
             for (int g = 1; g <= 2; g++)
             {
-                Vector3 grav = Vector3.Scale(windVec, new Vector3(1f, 0.6f, 1f));
-                pending[g] -= grav * (H * inertia[g]);
+                Vector3 inertiaKick = Vector3.Scale(velocityChange, new Vector3(1f, 0.6f, 1f));
+                pending[g] -= inertiaKick * (H * inertia[g]);
                 Vector3 pend = pending[g] * 0.35f;
                 if (pend.sqrMagnitude > 0.000625f) pend = pend.normalized * 0.025f;
                 pending[g] -= pend;
@@ -252,7 +252,7 @@ namespace TriggerRailgunner
                         x[i] += lag + pend;
                     }
             }
-            Vector3 wind = next.magnitude > 0.5f ? -next / next.magnitude * Mathf.Min(next.magnitude, 12f) : Vector3.zero;
+            Vector3 wind = localVelocity.magnitude > 0.5f ? -localVelocity / localVelocity.magnitude * Mathf.Min(localVelocity.magnitude, 12f) : Vector3.zero;
             accumulator = Mathf.Min(accumulator + dt, H * 4f);
             int steps = 0;
             while (accumulator >= H)
@@ -284,8 +284,8 @@ namespace TriggerRailgunner
             foreach (int bone in boneOrder)
             {
                 var p = parts[particleOfBone[bone]];
-                bool two = p.Aim2 >= 0;
-                rig.AimSecondary(bone, parts[p.Aim1].Rest, shown[p.Aim1], two, two ? parts[p.Aim2].Rest : Vector3.zero, two ? shown[p.Aim2] : Vector3.zero);
+                bool hasRoll = p.Aim2 >= 0;
+                rig.AimSecondary(bone, parts[p.Aim1].Rest, shown[p.Aim1], hasRoll, hasRoll ? parts[p.Aim2].Rest : Vector3.zero, hasRoll ? shown[p.Aim2] : Vector3.zero);
             }
         }
 
@@ -295,8 +295,8 @@ namespace TriggerRailgunner
             {
                 var p = parts[i];
                 if (p.Fixed) { x[i] = prev[i] = anim[i]; continue; }
-                bool fs = p.Follow > 0f;
-                Vector3 acc = (anim[i] - x[i]) * (p.Shape * spring) + windVec * (wind[p.Group] * 10f * (fs ? 1f : 0.15f)) + (fs ? gravityLocal * gravity[p.Group] : Vector3.zero);
+                bool follows = p.Follow > 0f;
+                Vector3 acc = (anim[i] - x[i]) * (p.Shape * spring) + windVec * (wind[p.Group] * 10f * (follows ? 1f : 0.15f)) + (follows ? gravityLocal * gravity[p.Group] : Vector3.zero);
                 Vector3 next = x[i] + (x[i] - prev[i]) * (1f - damping[p.Group]) + acc * (H * H);
                 prev[i] = x[i]; x[i] = next;
             }
