@@ -164,7 +164,7 @@ namespace TriggerRailgunner
         {
             try
             {
-                if (__instance is FireSnipeCryo || !Owner(__instance)) { return; }
+                if (__instance is FireSnipeCryo || !IsTriggerState(__instance)) { return; }
                 __instance.muzzleFlashPrefab = Swap(__instance.muzzleFlashPrefab);
                 __instance.tracerEffectPrefab = Swap(__instance.tracerEffectPrefab);
                 __instance.hitEffectPrefab = Swap(__instance.hitEffectPrefab);
@@ -176,7 +176,7 @@ namespace TriggerRailgunner
         {
             try
             {
-                if (Owner(__instance)) { __instance.muzzleFlashPrefab = Swap(__instance.muzzleFlashPrefab); }
+                if (IsTriggerState(__instance)) { __instance.muzzleFlashPrefab = Swap(__instance.muzzleFlashPrefab); }
             }
             catch (Exception e) { Warn(e); }
         }
@@ -185,7 +185,7 @@ namespace TriggerRailgunner
         {
             try
             {
-                if (!(__instance is WindupSnipeCryo) && Owner(__instance))
+                if (!(__instance is WindupSnipeCryo) && IsTriggerState(__instance))
                 {
                     __instance.windupEffectPrefab = Swap(__instance.windupEffectPrefab);
                 }
@@ -221,7 +221,7 @@ namespace TriggerRailgunner
             catch (Exception e) { Warn(e); }
         }
 
-        private static bool Owner(EntityState state)
+        private static bool IsTriggerState(EntityState state)
         {
             return Plugin.ShotEffects.Value && state != null && state.outer &&
                 IsTrigger(state.outer.gameObject);

@@ -236,9 +236,9 @@ namespace TriggerRailgunner
             float fit = Mathf.Min(r.width / 1920f, r.height / 1080f);
             float fireT = fireAge < 0.35f ? Mathf.Exp(-fireAge * 14f) : 0f;
             float beatT = fireAge < 0.35f ? Mathf.Exp(-fireAge * 10f) : 0f;
-            foreach (var source in asset.Vertices)
+            foreach (var v in asset.Vertices)
             {
-                var v = source; Vector2 p; float progress, reticle;
+                Vector2 p; float progress, reticle;
                 Color col;
                 if (v.Layout == 0) {
                     float dist = v.Position.magnitude;
@@ -295,10 +295,10 @@ namespace TriggerRailgunner
         }
         void Quad(Vector2 a, Vector2 b, Vector2 c, Vector2 d, Color tint, float alpha) {
             if (alpha <= 0f) return;
-            Color c32 = tint * color; c32.a = Clamp01(alpha) * color.a;
+            Color vertexColor = tint * color; vertexColor.a = Clamp01(alpha) * color.a;
             int i = vh.currentVertCount;
-            vh.AddVert(a, c32, Vector2.zero); vh.AddVert(b, c32, Vector2.zero);
-            vh.AddVert(c, c32, Vector2.zero); vh.AddVert(d, c32, Vector2.zero);
+            vh.AddVert(a, vertexColor, Vector2.zero); vh.AddVert(b, vertexColor, Vector2.zero);
+            vh.AddVert(c, vertexColor, Vector2.zero); vh.AddVert(d, vertexColor, Vector2.zero);
             vh.AddTriangle(i, i + 1, i + 2); vh.AddTriangle(i, i + 2, i + 3);
         }
     }

@@ -296,8 +296,8 @@ namespace TriggerRailgunner
             requestedDistance = Mathf.Min(requestedDistance, Mathf.Max(0f, viewDepth - menuCamera.nearClipPlane - characterHeight));
             Vector3 worldOffset = toCamera.sqrMagnitude > .0001f ? toCamera.normalized * requestedDistance : Vector3.zero;
 
-            Vector3 cameraLeft = Vector3.ProjectOnPlane(menuCamera.transform.right, up);
-            if (cameraLeft.sqrMagnitude > .0001f) worldOffset -= cameraLeft.normalized * (characterHeight * leftShift);
+            Vector3 cameraRight = Vector3.ProjectOnPlane(menuCamera.transform.right, up);
+            if (cameraRight.sqrMagnitude > .0001f) worldOffset -= cameraRight.normalized * (characterHeight * leftShift);
             return transform.InverseTransformVector(worldOffset);
         }
 
@@ -333,8 +333,7 @@ namespace TriggerRailgunner
             Restore("visual objects", () => { if (visuals) { visuals.SetActive(false); Destroy(visuals); } });
             foreach (Object asset in owned)
             {
-                Object capturedAsset = asset;
-                Restore("visual asset", () => { if (capturedAsset) Destroy(capturedAsset); });
+                Restore("visual asset", () => { if (asset) Destroy(asset); });
             }
             owned.Clear();
         }
