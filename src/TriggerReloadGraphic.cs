@@ -18,9 +18,9 @@ namespace TriggerRailgunner
         private static readonly FieldInfo TimeField = typeof(ActiveReloadBarController).GetField("timeIndicatorTransform", Flags);
         private static readonly FieldInfo WindowField = typeof(ActiveReloadBarController).GetField("windowIndicatorTransform", Flags);
         private static readonly FieldInfo AnimatorField = typeof(ActiveReloadBarController).GetField("animator", Flags);
-        private static readonly FieldInfo ActiveHash = typeof(ActiveReloadBarController).GetField("isWindowActiveParamHash", Flags);
-        private static readonly FieldInfo HitHash = typeof(ActiveReloadBarController).GetField("wasWindowHitParamHash", Flags);
-        private static readonly FieldInfo FailHash = typeof(ActiveReloadBarController).GetField("wasFailureParamHash", Flags);
+        private static readonly FieldInfo ActiveHashField = typeof(ActiveReloadBarController).GetField("isWindowActiveParamHash", Flags);
+        private static readonly FieldInfo HitHashField = typeof(ActiveReloadBarController).GetField("wasWindowHitParamHash", Flags);
+        private static readonly FieldInfo FailHashField = typeof(ActiveReloadBarController).GetField("wasFailureParamHash", Flags);
 
         private static readonly Color Cap = Hex(0x5B6068);
         private static readonly Color Bevel = Hex(0x9AA1AA);
@@ -136,9 +136,9 @@ namespace TriggerRailgunner
                 if (w1 < w0) { float swap = w0; w0 = w1; w1 = swap; }
             }
 
-            active = Flag(ActiveHash, true);
-            hit = Flag(HitHash, false);
-            fail = Flag(FailHash, false);
+            active = Flag(ActiveHashField, true);
+            hit = Flag(HitHashField, false);
+            fail = Flag(FailHashField, false);
 
             bool inside = active && !fail && t >= w0 && t <= w1;
             if (inside && !wasInside) enterTime = now;
@@ -174,17 +174,17 @@ namespace TriggerRailgunner
         {
             if (folding || quitting || appearTime < 0f || !controller)
                 return;
-            Transform transform = controller.transform;
-            Transform parent = transform.parent;
-            if (!parent || !parent.gameObject.activeInHierarchy || !transform.gameObject.scene.isLoaded)
+            Transform controllerTransform = controller.transform;
+            Transform parent = controllerTransform.parent;
+            if (!parent || !parent.gameObject.activeInHierarchy || !controllerTransform.gameObject.scene.isLoaded)
                 return;
-            RectTransform rect = transform as RectTransform;
+            RectTransform rect = controllerTransform as RectTransform;
             if (!rect)
                 return;
 
             GameObject clone = new GameObject("TriggerReloadFold");
             clone.SetActive(false);
-            clone.layer = transform.gameObject.layer;
+            clone.layer = controllerTransform.gameObject.layer;
             RectTransform cloneRect = clone.AddComponent<RectTransform>();
             clone.AddComponent<CanvasRenderer>();
             TriggerReloadGraphic fold = clone.AddComponent<TriggerReloadGraphic>();
@@ -195,8 +195,8 @@ namespace TriggerRailgunner
             cloneRect.pivot = rect.pivot;
             cloneRect.sizeDelta = rect.sizeDelta;
             cloneRect.anchoredPosition3D = rect.anchoredPosition3D;
-            cloneRect.localRotation = transform.localRotation;
-            cloneRect.localScale = transform.localScale;
+            cloneRect.localRotation = controllerTransform.localRotation;
+            cloneRect.localScale = controllerTransform.localScale;
 
             fold.folding = true;
             fold.foldStart = Time.unscaledTime;
@@ -338,21 +338,20 @@ namespace TriggerRailgunner
 
             float flash = Mathf.Exp(-(now - enterTime) * 8f);
             bool inside = active && !fail && t >= w0 && t <= w1;
-            bool cross = fail;
-            float bodyAlpha = (cross ? 0.9f : inside ? 1f : active ? 0.7f + 0.20f * Mathf.Sin(now * 5f) : 0.3f + 0.12f * Mathf.Sin(now * 3f)) * fade;
+            float bodyAlpha = (fail ? 0.9f : inside ? 1f : active ? 0.7f + 0.20f * Mathf.Sin(now * 5f) : 0.3f + 0.12f * Mathf.Sin(now * 3f)) * fade;
 
-            Rect(X(w0), cy - th + 1f, X(w1), cy + th - 1f, cross ? Red : OrangeDeep, bodyAlpha);
-            Rect(X(w0), cy - th + 3f, X(w1), cy + th - 3f, cross ? Red : Orange, bodyAlpha);
-            if (!cross)
+            Rect(X(w0), cy - th + 1f, X(w1), cy + th - 1f, fail ? Red : OrangeDeep, bodyAlpha);
+            Rect(X(w0), cy - th + 3f, X(w1), cy + th - 3f, fail ? Red : Orange, bodyAlpha);
+            if (!fail)
             {
                 Rect(X(w0) + 1f, cy - 1f, X(w1) - 1f, cy + 1f, White, bodyAlpha);
             }
-            if (!cross && flash > 0.01f)
+            if (!fail && flash > 0.01f)
                 Rect(X(w0) - 2f, cy - th - 1f, X(w1) + 2f, cy + th + 1f, White, 0.6f * flash * fade);
 
             float windowX = X((w0 + w1) * 0.5f);
-            Triangle(new Vector2(windowX, cy + th + triangleGap), 4f, Vector2.down, cross ? Red : Orange, bodyAlpha);
-            Triangle(new Vector2(windowX, cy - th - triangleGap), 4f, Vector2.up, cross ? Red : Orange, bodyAlpha);
+            Triangle(new Vector2(windowX, cy + th + triangleGap), 4f, Vector2.down, fail ? Red : Orange, bodyAlpha);
+            Triangle(new Vector2(windowX, cy - th - triangleGap), 4f, Vector2.up, fail ? Red : Orange, bodyAlpha);
 
             if (fail && failAge < 0.45f)
             {
@@ -361,11 +360,11 @@ namespace TriggerRailgunner
                 Rect(x0, cy - th, x1, cy + th, BrightRed, strobe * (1f - failAge / 0.45f) * fade);
             }
 
-            float lastResponse = t;
+            float trailStart = t;
             for (int i = 0; i < trailT.Length; i++)
-                if (now - trailTime[i] < 0.12f && trailT[i] < lastResponse) lastResponse = trailT[i];
-            if (X(lastResponse) < cursorX - 1f)
-                GradientRect(X(lastResponse), cursorX, cy - th - 3f, cy + th + 3f, White, 0f, 0.45f * fade);
+                if (now - trailTime[i] < 0.12f && trailT[i] < trailStart) trailStart = trailT[i];
+            if (X(trailStart) < cursorX - 1f)
+                GradientRect(X(trailStart), cursorX, cy - th - 3f, cy + th + 3f, White, 0f, 0.45f * fade);
 
             Rect(cursorX - 1f, cy - th - 5f, cursorX + 1f, cy + th + 5f, White, 0.95f * fade);
             Triangle(new Vector2(cursorX, cy + th + 10f), 3.5f, Vector2.down, Gold, 0.95f * fade);

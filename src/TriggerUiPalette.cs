@@ -24,10 +24,10 @@ namespace TriggerRailgunner
         internal static UnityEngine.Color32 Pixel(UnityEngine.Color32 c, bool allColors)
         {
             var t = Tint(new UnityEngine.Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f), allColors);
-            return new UnityEngine.Color32(Byte(t.r), Byte(t.g), Byte(t.b), c.a);
+            return new UnityEngine.Color32(ToByte(t.r), ToByte(t.g), ToByte(t.b), c.a);
         }
 
-        private static byte Byte(float x)
+        private static byte ToByte(float x)
         {
             return (byte)Math.Max(0, Math.Min(255, (int)Math.Round(x * 255)));
         }

@@ -24,17 +24,17 @@ namespace TriggerRailgunner {
         if (image) {
           var observed = sprite.Observe(image.sprite);
           sprite.Apply(image.sprite, TriggerUiAssets.Gold(observed, all), value => image.sprite = value);
-          var override0 = TriggerUI.Read(image, "m_OverrideSprite") as Sprite;
-          var observed0 = overrideSprite.Observe(override0);
-          overrideSprite.Apply(override0, TriggerUiAssets.Gold(observed0, all), value => image.overrideSprite = value);
+          var currentOverride = TriggerUI.Read(image, "m_OverrideSprite") as Sprite;
+          var observedOverride = overrideSprite.Observe(currentOverride);
+          overrideSprite.Apply(currentOverride, TriggerUiAssets.Gold(observedOverride, all), value => image.overrideSprite = value);
         }
         if (raw) {
           var observed = texture.Observe(raw.texture);
           texture.Apply(raw.texture, TriggerUiAssets.Gold(observed, all), value => raw.texture = value);
         }
-        var material0 = TriggerUI.Read(Graphic, "m_Material") as Material;
-        var observedMaterial = material.Observe(material0);
-        material.Apply(material0, TriggerUiAssets.Gold(observedMaterial, all), value => Graphic.material = value);
+        var currentMaterial = TriggerUI.Read(Graphic, "m_Material") as Material;
+        var observedMaterial = material.Observe(currentMaterial);
+        material.Apply(currentMaterial, TriggerUiAssets.Gold(observedMaterial, all), value => Graphic.material = value);
         TriggerUiAssets.Maintain(Graphic.material, all);
         var observedColor = color.Observe(Graphic.color);
         color.Apply(Graphic.color, UiPalette.Tint(observedColor, all), value => Graphic.color = value);

@@ -27,14 +27,14 @@ namespace TriggerRailgunner
             maskable = false;
             base.OnEnable();
             born = Time.unscaledTime;
-            var d = transform.parent;
-            if (d && d.name == "Scaler" && d.parent) d = d.parent;
-            if (d)
+            var root = transform.parent;
+            if (root && root.name == "Scaler" && root.parent) root = root.parent;
+            if (root)
             {
-                natives = d.GetComponentsInChildren<Image>(true);
-                var c = d.Find("Center");
+                natives = root.GetComponentsInChildren<Image>(true);
+                var c = root.Find("Center");
                 center = c ? c.gameObject : null;
-                light = d.name.Contains("Light");
+                light = root.name.Contains("Light");
             }
         }
 
